@@ -135,21 +135,33 @@ namespace MelviRix.Math
         }
 
         public void StartRecord(){
+            if (StartRecordEvent != null)
+                StartRecordEvent(this, null);
         }
 
         public void StopRecord(){
+            if (StopRecordEvent != null)
+                StopRecordEvent(this, null);
         }
 
         public void StartRecordRaw(int start, int length){
+            if (StartRecordRawEvent != null)
+                StartRecordRawEvent(this, new StartRecordRawArgs() { Length = length, Start = start });
         }
 
         public void StopRecordRaw(){
+            if (StopRecordRawEvent != null)
+                StopRecordRawEvent(this, null);
         }
 
         public void StartIntegrate(){
+            if (StartIntegrateEvent != null)
+                StartIntegrateEvent(this, null);
         }
 
         public void StopIntegrate(){
+            if (StopIntegrateEvent != null)
+                StopIntegrateEvent(this, null);
         }
 
         public void CalculateTLOG(int tagIndex, double value, DateTime time)

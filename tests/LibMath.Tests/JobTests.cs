@@ -51,7 +51,7 @@ namespace LibMath.Tests
             {
                 Rig.Channel("M1", "tag(0) + tag('T2') * 2"),
                 Rig.Channel("M2", "tag('M1') + 1"),
-                Rig.Channel("M3", "pretag(0)"),
+                Rig.Channel("M3", "pretag(0) + pretag('T2') * 10"),
                 Rig.Channel("M4", "POver"),
                 Rig.Channel("M5", "MOver"),
                 Rig.Channel("M6", "NaN"),
@@ -69,7 +69,7 @@ namespace LibMath.Tests
             Assert.Equal(5, rig.Value("T1"));
             Assert.Equal(17, rig.Value("M1"));
             Assert.Equal(18, rig.Value("M2"));
-            Assert.Equal(3, rig.Value("M3"));
+            Assert.Equal(43, rig.Value("M3"));
             Assert.Equal(double.MaxValue, rig.Value("M4"));
             Assert.Equal(double.MinValue, rig.Value("M5"));
             Assert.True(double.IsNaN(rig.Value("M6")));

@@ -161,11 +161,10 @@ namespace Jace
 
             string key = (values.Length > 0 && values[0] is string) ? name + StringFunctionSuffix : name;
             Func<object[], double> function;
-            if (!this.functions.TryGetValue(key, out function))
+            if (this.functions.TryGetValue(key, out function))
             {
-                throw new NCalcFunctionNotFoundException(key);
+                args.Result = function(values);
             }
-            args.Result = function(values);
         }
 
         // 四則演算の片方が NaN の場合、もう片方を結果とする

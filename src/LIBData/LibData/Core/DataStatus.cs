@@ -8,7 +8,6 @@ namespace MelviRix.Data.Core
     public enum DataStatus
     {
         Good = 0,
-        GOOD = Good,
         Over = 1,
         Under = 2,
         NaN = 3,

@@ -111,7 +111,7 @@ namespace MelviRix.Math
                 Data.Core.DataStatus status = Data.Core.DataStatus.Good;
                 byte alarm = 0;
                 GetChData(dataProvider, realTagIndex, GetCurrentDataNo() - 1, out value, out status, out alarm);
-                if (status != Data.Core.DataStatus.GOOD) value = double.NaN;
+                if (status != Data.Core.DataStatus.Good) value = double.NaN;
             }
 
             return value;

@@ -68,7 +68,7 @@ namespace MelviRix.Math
             if (provider != null)
             {
                 GetChData(provider.GetChannel(tagIndex), provider.NextNo - 2, out value, out status, out alarm);
-                if (status != DataStatus.GOOD) value = double.NaN;
+                if (status != DataStatus.Good) value = double.NaN;
             }
 
             return value;

@@ -373,7 +373,7 @@ namespace MelviRix.Math
             }
             else
             {
-                status = (UInt16)DataStatus.GOOD;
+                status = (UInt16)DataStatus.Good;
             }
 
             return status;

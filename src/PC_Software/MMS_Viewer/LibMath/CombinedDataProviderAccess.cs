@@ -52,7 +52,7 @@ namespace MelviRix.Math
             byte alarm = 0;
             bool ret = false;
 
-            int alarmMask = (level < 0) ? (1 << 4) - 1 : 1 << level;
+            int alarmMask = (level < 0) ? (1 << TagConfig.AlarmLevelCount) - 1 : 1 << level;
             long dataNo = GetCurrentDataNo();
 
             if (tagIndex > -1)

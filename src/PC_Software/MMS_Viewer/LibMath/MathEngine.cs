@@ -203,20 +203,20 @@ namespace MelviRix.Math
         {
             Byte[] mathDataBuffer = new Byte[mathDataProvider.GetScanSize()];
             bool hasStatus = mathDataProvider.GetChannel(0).DataStatusExist;
-            Byte[] NanBuffer = BitConverter.GetBytes(float.NaN);
+            Byte[] nanBuffer = BitConverter.GetBytes(float.NaN);
             int offset = 0;
 
             for (int i = 0; i < mathConfig.TagList.Count; i++)
             {
                 if (hasStatus)
                 {
-                    mathDataBuffer[offset++] = 0x03;
+                    mathDataBuffer[offset++] = (byte)DataStatus.NaN;
                     mathDataBuffer[offset++] = 0x00;
                 }
-                mathDataBuffer[offset++] = NanBuffer[0];
-                mathDataBuffer[offset++] = NanBuffer[1];
-                mathDataBuffer[offset++] = NanBuffer[2];
-                mathDataBuffer[offset++] = NanBuffer[3];
+                mathDataBuffer[offset++] = nanBuffer[0];
+                mathDataBuffer[offset++] = nanBuffer[1];
+                mathDataBuffer[offset++] = nanBuffer[2];
+                mathDataBuffer[offset++] = nanBuffer[3];
             }
 
             Byte[] totalBuffer = new Byte[measDataBuffer.Length + mathDataBuffer.Length];
@@ -229,17 +229,16 @@ namespace MelviRix.Math
 
         private static IDataProvider CreateMathDataProvider(IDataProvider dataProvider, int measTagNum, int maxDataNum)
         {
-            IDataProvider provider = dataProvider;
-            Int64 originNo = provider.OriginNo;
-            DateTime originTime = provider.OriginTime;
-            List<TagInfo> mathChTags = provider.Tags.Skip(measTagNum).Select(t => t.Clone() as TagInfo).ToList();
+            Int64 originNo = dataProvider.OriginNo;
+            DateTime originTime = dataProvider.OriginTime;
+            List<TagInfo> mathChTags = dataProvider.Tags.Skip(measTagNum).Select(t => t.Clone() as TagInfo).ToList();
             for (int i = 0; i < mathChTags.Count; i++)
             {
                 mathChTags[i].index = (Int16)i;
             }
 
             bool statusExist = dataProvider.GetChannel(0).DataStatusExist;
-            return new MemDataProvider(mathChTags, originNo, originTime, provider.Interval, maxDataNum, statusExist, false);
+            return new MemDataProvider(mathChTags, originNo, originTime, dataProvider.Interval, maxDataNum, statusExist, false);
         }
 
         private static IDataProvider CreateFullDataProvider(IDataProvider provider, MathConfig config, int maxDataNum, DataProviderCreator resultProviderCreator = null)
